@@ -200,6 +200,8 @@ namespace Garrino.Efir.Communication.Seriallization
                                         throw new NotSupportedException("this item is not supported!");
                                     values[orderToIndexMapping[num]] = val;
                                 }
+                                else
+                                    reader.SkipField();
                             }
                         }
                     }
