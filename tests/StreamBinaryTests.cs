@@ -33,6 +33,20 @@ namespace Garrino.Efir.Communication.Seriallization.Tests
         }
 
         [Fact]
+        public void NumbersArrivingInPiecesAreReadWhole()
+        {
+            var stream = new MemoryStream();
+            StreamBinaryWriter.WriteInt32(stream, -123456);
+            StreamBinaryWriter.WriteInt64(stream, 1234567890123L);
+            StreamBinaryWriter.WriteDouble(stream, 3.25);
+            var trickle = new TrickleStream(stream.ToArray());
+
+            Assert.Equal(-123456, StreamBinaryReader.ReadInt32(trickle));
+            Assert.Equal(1234567890123L, StreamBinaryReader.ReadInt64(trickle));
+            Assert.Equal(3.25, StreamBinaryReader.ReadDouble(trickle));
+        }
+
+        [Fact]
         public void ReadingPastTheEndThrows()
         {
             var stream = new MemoryStream(new byte[] { 1, 2, 3 });
@@ -42,6 +56,26 @@ namespace Garrino.Efir.Communication.Seriallization.Tests
             Assert.Throws<EndOfStreamException>(() => StreamBinaryReader.ReadByte(stream));
             Assert.Throws<EndOfStreamException>(() => StreamBinaryReader.ReadInt64(stream));
             Assert.Throws<EndOfStreamException>(() => StreamBinaryReader.ReadDouble(stream));
+        }
+
+        /// <summary>
+        /// Gives one byte for each read, as a network stream may.
+        /// </summary>
+        private class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] data) : base(data)
+            {
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 1));
+            }
+
+            public override int Read(Span<byte> buffer)
+            {
+                return base.Read(buffer.Slice(0, Math.Min(buffer.Length, 1)));
+            }
         }
     }
 }
