@@ -137,9 +137,9 @@ namespace Garrino.Efir.Communication.Seriallization
 
         static private ArrayArchive<TElement> CreateArrayArchive(Stream stream, ArrayArchiveHeader header)
         {
-            var arctmp = ArrayArchive.CreateArrayArchive(stream, header, typeof(TElement));
-            arctmp.DoWriteHeader = false;
-            var result = new ArrayArchive<TElement>(stream, header, arctmp);
+            var implementation = ArrayArchive.CreateArrayArchive(stream, header, typeof(TElement));
+            implementation.DoWriteHeader = false;
+            var result = new ArrayArchive<TElement>(stream, header, implementation);
             return result;
         }
 

@@ -20,8 +20,8 @@ namespace Garrino.Efir.Communication.Seriallization
         public static int ReadInt32(Stream stream)
         {
             var data = new byte[4];
-            var value = stream.ReadAtLeast(data, 4, false);
-            if (value != 4)
+            var bytesRead = stream.ReadAtLeast(data, 4, false);
+            if (bytesRead != 4)
             {
                 throw new EndOfStreamException("Stream data end");
             }
@@ -31,8 +31,8 @@ namespace Garrino.Efir.Communication.Seriallization
         public static Int64 ReadInt64(Stream stream)
         {
             var data = new byte[8];
-            var value = stream.ReadAtLeast(data, 8, false);
-            if (value != 8)
+            var bytesRead = stream.ReadAtLeast(data, 8, false);
+            if (bytesRead != 8)
             {
                 throw new EndOfStreamException("Stream data end");
             }
@@ -49,8 +49,8 @@ namespace Garrino.Efir.Communication.Seriallization
         public static double ReadDouble(Stream stream)
         {
             var data = new byte[8];
-            var value = stream.ReadAtLeast(data, 8, false);
-            if (value != 8)
+            var bytesRead = stream.ReadAtLeast(data, 8, false);
+            if (bytesRead != 8)
             {
                 throw new EndOfStreamException("Stream data end");
             }
