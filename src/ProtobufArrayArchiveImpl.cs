@@ -73,23 +73,15 @@ namespace Garrino.Efir.Communication.Seriallization
 
                 for (;;)
                 {
-                    object result;
                     Type resolveType(int i) { return dtoType; }
                     if(resolver == null) { resolver = new Serializer.TypeResolver(resolveType); }
 
-                    try
+                    var result = RuntimeTypeModel.Default.DeserializeWithLengthPrefix(stream, null, dtoType,
+                                                                                    PrefixStyle.Fixed32, 0,
+                                                                                    resolver);
+                    if (result == null)
                     {
-                        result = RuntimeTypeModel.Default.DeserializeWithLengthPrefix(stream, null, dtoType,
-                                                                                        PrefixStyle.Fixed32, 0,
-                                                                                        resolver);
-                        if (result == null)
-                        {
-                            break;
-                        }
-                    }
-                    catch (Exception)
-                    {
-                        throw;
+                        break;
                     }
 
                     yield return result;
@@ -136,18 +128,14 @@ namespace Garrino.Efir.Communication.Seriallization
 
                 for (; ; )
                 {
-                    int len;
-
-                    int fieldNumber;
-                    len = ProtoReader.ReadLengthPrefix(stream, true, PrefixStyle.Fixed32, out fieldNumber);
+                    int len = ProtoReader.ReadLengthPrefix(stream, true, PrefixStyle.Fixed32, out int fieldNumber);
                     if (len < 0)
                         yield break;
 
                     for (int i = 0; i < _header.Fields.Count; i++)
                     {
                         var field = _header.Fields[i];
-                            object value = field.Type.IsValueType ? Activator.CreateInstance(field.Type) : null;
-                        values[i] = value;
+                        values[i] = field.Type.IsValueType ? Activator.CreateInstance(field.Type) : null;
                     }
 
                     if (len > 0)

@@ -59,8 +59,7 @@ namespace Garrino.Efir.Communication.Seriallization
 
         public static string ReadString(Stream stream)
         {
-            byte[] data;
-            data = new byte[2048];
+            var data = new byte[2048];
 
             var currentPos = 0;
 

@@ -103,7 +103,7 @@ namespace Garrino.Efir.Communication.Seriallization.Tests
             {
                 foreach (var item in Items)
                 {
-                    archive.Write((object)item);
+                    archive.Write(item);
                 }
             }
             stream.Position = 0;
